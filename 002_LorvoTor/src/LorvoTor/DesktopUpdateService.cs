@@ -148,9 +148,9 @@ internal sealed class DesktopUpdateService : System.ServiceProcess.ServiceBase
             // The manifest fetch has its own 10-second limit, separate from the HttpClient's
             // 10-minute timeout, which is meant for installer downloads.
             manifestTimeout.CancelAfter(TimeSpan.FromSeconds(10));
-            using var response = await http.GetAsync("https://download.norverio.example/pos-desktop/stable.json", HttpCompletionOption.ResponseHeadersRead, manifestTimeout.Token);
+            using var response = await http.GetAsync(ReleaseManifest.ManifestUrl, HttpCompletionOption.ResponseHeadersRead, manifestTimeout.Token);
             response.EnsureSuccessStatusCode();
-            await using var body = await response.Content.ReadAsStreamAsync(manifestTimeout.Token);
+            using var body = await response.Content.ReadAsStreamAsync(manifestTimeout.Token);
             using var json = new MemoryStream();
             var buffer = new byte[4096];
             int read;

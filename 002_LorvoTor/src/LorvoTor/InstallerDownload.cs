@@ -57,8 +57,8 @@ internal static class InstallerDownload
             if (response.Content.Headers.ContentLength is { } length &&
                 length != manifest.Installer.SizeBytes)
                 throw new InvalidDataException("Installer response size mismatch.");
-            await using var input = await response.Content.ReadAsStreamAsync(token);
-            await using (var output = File.Open(partial, FileMode.CreateNew, FileAccess.Write,
+            using var input = await response.Content.ReadAsStreamAsync(token);
+            using (var output = File.Open(partial, FileMode.CreateNew, FileAccess.Write,
                              FileShare.None))
             {
                 using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);

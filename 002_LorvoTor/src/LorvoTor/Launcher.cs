@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Security.Principal;
-using System.ServiceProcess;
 using System.Text.Json;
 using System.Windows.Forms;
 using System.IO.Pipes;
@@ -220,7 +219,7 @@ internal static class Launcher
         {
             try
             {
-                using var activationLock = InstallationLock.Acquire(TimeSpan.Zero, exclusive: true);
+                using var activationLock = InstallationLock.Acquire(TimeSpan.Zero, runningApp: true);
                 if (activationLock is null)
                     return false;
                 StartApp(args);

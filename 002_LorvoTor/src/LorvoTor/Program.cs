@@ -1,4 +1,3 @@
-using Shared;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.ServiceProcess;
