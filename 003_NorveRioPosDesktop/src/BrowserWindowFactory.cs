@@ -71,10 +71,10 @@ public sealed class BrowserWindowFactory
 
         switch (_navigation.Classify(e.Uri))
         {
-            case NavigationDecision.Application:
+            case NavigationDecision.LoadInApp:
                 return;
 
-            case NavigationDecision.External:
+            case NavigationDecision.OpenExternally:
                 e.Cancel = true;
                 // The navigation stays cancelled in the view either way.
                 if (navigationLock.IsLocked)
@@ -86,7 +86,7 @@ public sealed class BrowserWindowFactory
                 return;
 
             default:
-                // Anything the policy does not class as Application or External is refused.
+                // Anything the policy does not class as LoadInApp or OpenExternally is refused.
                 e.Cancel = true;
                 AppLog.Warn($"Blocked a navigation to '{e.Uri}'");
                 return;
@@ -109,7 +109,7 @@ public sealed class BrowserWindowFactory
 
         switch (decision)
         {
-            case NewWindowDecision.External:
+            case NewWindowDecision.OpenExternally:
                 // Handled is set and NewWindow left empty, so WebView2 opens nothing itself.
                 ExternalBrowser.Open(e.Uri);
                 return;
@@ -118,7 +118,7 @@ public sealed class BrowserWindowFactory
                 AppLog.Warn($"Blocked a window open request for '{e.Uri}'");
                 return;
 
-            case NewWindowDecision.GlobalBlue:
+            case NewWindowDecision.GlobalBlueWindow:
                 await OpenGlobalBlueWindowAsync(opener, navigationLock, e);
                 return;
 

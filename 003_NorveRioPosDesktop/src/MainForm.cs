@@ -129,7 +129,7 @@ public sealed class MainForm : Form
 		// Sign-in may finish after the form began closing; navigating then would touch a WebView
 		// being torn down.
 		if (_closing.IsCancellationRequested) return;
-		if (destination == Auth.StartupDestination.Offline)
+		if (destination == Auth.StartupDestination.Retry)
 		{
 			RevealWindow();
 			WebView.Visible = false;
@@ -184,12 +184,12 @@ public sealed class MainForm : Form
 	}
 
 	/// <summary>
-	/// Every destination except RegisterCode maps to the app root.
+	/// Every destination except DeviceOnboarding maps to the app root.
 	/// </summary>
 	private static string DestinationPath(Auth.StartupDestination destination) =>
 		destination switch
 		{
-			Auth.StartupDestination.RegisterCode => "/device_onboarding",
+			Auth.StartupDestination.DeviceOnboarding => "/device_onboarding",
 			_ => ""
 		};
 
@@ -256,16 +256,16 @@ public sealed class MainForm : Form
 		if (_closing.IsCancellationRequested) return;
 		switch (step.Outcome)
 		{
-		case PageLoadOutcome.Healthy:
+		case PageLoadOutcome.Loaded:
 			CancelScheduledReload();
-			// Healthy steps arrive for every good load; the overlay is only swapped back when it
+			// Loaded steps arrive for every good load; the overlay is only swapped back when it
 			// was showing.
 			if (!_pageUnavailable.Visible) break;
 			_pageUnavailable.Visible = false;
 			WebView.Visible = true;
 			AppLog.Info("The webapp is back");
 			break;
-		case PageLoadOutcome.Unavailable:
+		case PageLoadOutcome.Failed:
 			WebView.Visible = false;
 			_pageUnavailable.Visible = true;
 			_pageUnavailable.BringToFront();

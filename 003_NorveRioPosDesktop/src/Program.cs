@@ -62,7 +62,7 @@ public static class Program
         // The installation lock is held for the whole session and released when Main returns.
         using var processLock = InstallationLock.Acquire(TimeSpan.FromMinutes(10), true);
         var version = AppVersion.Current;
-        AppLog.Info($"Starting {AppVersion.DisplayName} {version} against {config.BrowserWindowUrl}");
+        AppLog.Info($"Starting {ProductIdentity.ProductName} {version} against {config.BrowserWindowUrl}");
         if (arguments.Contains("--skip-update", StringComparer.Ordinal))
         {
             AppLog.Warn("Emergency --skip-update launch; initial update completion is unchanged.");
@@ -94,7 +94,7 @@ public static class Program
 
         try
         {
-            using var deviceKeys = new WindowsDeviceKeyStore(config.UserDataFolder, "NorveRio.PosDesktop.DeviceIdentity", useDpapi: false);
+            using var deviceKeys = new WindowsDeviceKeyStore(config.UserDataFolder, "NorveRio.PosDesktop.DeviceIdentity", machineKey: false);
 
             var electronUserData = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -423,7 +423,7 @@ public sealed class SplashForm : Form
         using (var titleFont = new Font("Segoe UI", 20F, FontStyle.Bold, GraphicsUnit.Pixel))
         using (var titleBrush = new SolidBrush(TitleColor))
         {
-            graphics.DrawString(AppVersion.DisplayName, titleFont, titleBrush, new RectangleF(0, top, width, 30), format);
+            graphics.DrawString(ProductIdentity.ProductName, titleFont, titleBrush, new RectangleF(0, top, width, 30), format);
         }
 
         top += 30;
@@ -626,4 +626,5 @@ internal sealed class UpdateForm : Form
 public sealed class WebViewRuntimeUnavailableException : Exception
 {
     public WebViewRuntimeUnavailableException(string message, Exception inner) : base(message, inner) { }
+    public WebViewRuntimeUnavailableException(string message) : base(message) { }
 }

@@ -73,12 +73,12 @@ public sealed class NorverioBridge
                     _ => Task.FromResult<object?>(Printing.ListAvailablePrinters()),
                     _stopping),
                 "printReceiptV2" => await OffThread(
-                    request => Printing.PrintReceipt(request, creditVoucher: false),
+                    request => Printing.PrintReceipt(request, withSignature: false),
                     Argument(method, arguments, 0)),
                 "printReceiptLayout" => await OffThread(Printing.PrintReceiptLayout,
                     Argument(method, arguments, 0)),
                 "printReturnReceipt" => await OffThread(
-                    request => Printing.PrintReceipt(request, creditVoucher: true),
+                    request => Printing.PrintReceipt(request, withSignature: true),
                     Argument(method, arguments, 0)),
                 "printCreditVoucherV2" => await OffThread(Printing.PrintCreditVoucher,
                     Argument(method, arguments, 0)),
@@ -120,9 +120,9 @@ public sealed class NorverioBridge
             // Raw driver text is never logged. Only the POS's structured
             // status object is inspected for its coarse outcome category.
             var serialized = JsonSerializer.SerializeToElement(result);
-            // Results without "outcome" fall back to "status"; a result with neither property
-            // makes GetProperty throw here.
-            var outcome = serialized.TryGetProperty("outcome", out var value)
+            // Results without "outcome" fall back to PrintBridge's "kind", then to "status"; a
+            // result with none of them makes GetProperty throw here.
+            var outcome = serialized.TryGetProperty("outcome", out var value) || serialized.TryGetProperty("kind", out value)
                 ? value.GetString() ?? "unknown"
                 : serialized.GetProperty("status").GetString() ?? "unknown";
             _diagnostic?.Invoke("pos.print.result", new()

@@ -1,0 +1,67 @@
+using System.Windows.Forms;
+using System.Diagnostics;
+using System.Runtime.ExceptionServices;
+using Microsoft.Web.WebView2.Core;
+using NorveRio.Pos.Desktop;
+using NorveRio.Pos.Desktop.Auth;
+using NorveRio.StubServers;
+
+namespace NorveRio.Tests.Shell;
+
+/// <summary>Runs a test on a UI thread with a WinForms message loop, as the shell runs.</summary>
+internal static class Ui
+{
+    public static void Run(Func<Task> test)
+    {
+        Exception? failure = null;
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            var work = test();
+            var watch = Stopwatch.StartNew();
+            while (!work.IsCompleted && watch.Elapsed < TimeSpan.FromSeconds(60))
+            {
+                Application.DoEvents();
+                Thread.Sleep(5);
+            }
+            failure = work.IsCompleted ? work.Exception?.GetBaseException() : new TimeoutException("The UI test did not finish.");
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
+    }
+
+    public static async Task Until(Func<bool> condition, double seconds = 15)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (watch.Elapsed > TimeSpan.FromSeconds(seconds)) throw new TimeoutException("The condition was not met in time.");
+            await Task.Delay(10);
+        }
+    }
+
+    public static AppConfig Config(StubServer server) =>
+        new(server.BaseUrl + "/", server.DeviceApi()) { UserDataFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) };
+
+    /// <summary>The shell navigates the view; completes with the navigation's HTTP status.</summary>
+    public static Task<int> NavigateAsync(CoreWebView2 view, string url)
+    {
+        var done = new TaskCompletionSource<int>();
+        void Completed(object? sender, CoreWebView2NavigationCompletedEventArgs e) { view.NavigationCompleted -= Completed; done.TrySetResult(e.HttpStatusCode); }
+        view.NavigationCompleted += Completed;
+        ShellNavigation.Navigate(view, url);
+        return done.Task;
+    }
+}
+
+/// <summary>The auth host's side as AuthCoordinator sees it: where it navigated, which tokens it synced.</summary>
+internal sealed class RecordingHost : IAuthHost
+{
+    public List<string> Navigations { get; } = [];
+    public List<string?> Tokens { get; } = [];
+
+    public Task NavigateAsync(string url) { lock (this) Navigations.Add(url); return Task.CompletedTask; }
+    public Task SyncAccessTokenAsync(string? accessToken) { lock (this) Tokens.Add(accessToken); return Task.CompletedTask; }
+}
