@@ -8,15 +8,31 @@ using NorveRio.StubServers;
 
 namespace NorveRio.Tests.Shell;
 
-/// <summary>Runs a test on a UI thread with a WinForms message loop, as the shell runs.</summary>
+/// <summary>
+/// Runs tests on one UI thread with a WinForms message loop, as the shell runs; Mono's WinForms
+/// keeps to the thread it started on.
+/// </summary>
 internal static class Ui
 {
-    public static void Run(Func<Task> test)
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new();
+
+    static Ui()
     {
-        Exception? failure = null;
         var thread = new Thread(() =>
         {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var item in Work.GetConsumingEnumerable()) item();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
+    public static void Run(Func<Task> test)
+    {
+        Exception? failure = null;
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
+        {
             var work = test();
             var watch = Stopwatch.StartNew();
             while (!work.IsCompleted && watch.Elapsed < TimeSpan.FromSeconds(60))
@@ -25,10 +41,9 @@ internal static class Ui
                 Thread.Sleep(5);
             }
             failure = work.IsCompleted ? work.Exception?.GetBaseException() : new TimeoutException("The UI test did not finish.");
+            done.Set();
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
+        done.Wait();
         if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
     }
 
