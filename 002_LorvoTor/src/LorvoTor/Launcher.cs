@@ -203,9 +203,9 @@ internal static class Launcher
     }
 
     /// <summary>
-    /// The lock works as a probe. If a shared hold succeeds, nobody holds it and the app is treated
-    /// as not really running. If it fails, an exclusive attempt separates the app's hold from an
-    /// install's hold.
+    /// The lock works as a probe. If an exclusive hold succeeds, nobody holds it and the app is
+    /// treated as not really running. If it fails, a shared attempt separates the app's shared hold
+    /// from an install's exclusive hold.
     /// </summary>
     private static bool TryActivateRunningApp(string[] args)
     {
