@@ -2,10 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using NorveRio.DeviceAuth;
 using NorveRio.Pos.Desktop;
-using NorveRio.Pos.Desktop.Auth;
 using NorveRio.Pos.Desktop.Bridge;
 using Xunit;
 
@@ -25,15 +22,9 @@ public class BridgeTests
     public void PageCallsReachTheBridgeAndAreAnswered() => Ui.Run(async () =>
     {
         using var server = Servers.Start();
-        var keys = new MemoryKeyStore();
-        var config = Ui.Config(server);
-        using var auth = new AuthCoordinator(config, new DeviceAuthClient(new HttpClient(), config.DeviceApiBaseUrl, keys), keys, new RecordingHost());
         var diagnostics = new List<Dictionary<string, string?>>();
-        var factory = new BrowserWindowFactory(await CoreWebView2Environment.CreateAsync(), new NorverioBridge(auth, keys, (_, values) => diagnostics.Add(values)),
-            new NavigationPolicy(config.AppOrigin), "1.2.3");
-        using var control = new WebView2();
-        await factory.InitializeAsync(control);
-        var view = control.CoreWebView2!;
+        using var shell = await AttachedView.StartAsync(server, (_, values) => diagnostics.Add(values));
+        var (view, config, keys) = (shell.View, shell.Config, shell.Keys);
         Assert.Equal([BridgeScript.Source], view.DocumentCreatedScripts);
         Assert.EndsWith("norverio-desktop-client/1.2.3 norverio-pos-desktop/1.2.3", view.Settings.UserAgent);
 
@@ -75,13 +66,8 @@ public class BridgeTests
     public void ANewDocumentDropsRepliesMeantForTheOldOne() => Ui.Run(async () =>
     {
         using var server = Servers.Start();
-        var keys = new MemoryKeyStore();
-        var config = Ui.Config(server);
-        using var auth = new AuthCoordinator(config, new DeviceAuthClient(new HttpClient(), config.DeviceApiBaseUrl, keys), keys, new RecordingHost());
-        var factory = new BrowserWindowFactory(await CoreWebView2Environment.CreateAsync(), new NorverioBridge(auth, keys), new NavigationPolicy(config.AppOrigin), "1.2.3");
-        using var control = new WebView2();
-        await factory.InitializeAsync(control);
-        var view = control.CoreWebView2!;
+        using var shell = await AttachedView.StartAsync(server);
+        var (view, config) = (shell.View, shell.Config);
         await Ui.NavigateAsync(view, config.AppUrl("/"));
 
         // Sign-in takes a round trip to the server; the page navigates away meanwhile.

@@ -1,9 +1,6 @@
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using NorveRio.Pos.Desktop;
-using NorveRio.Pos.Desktop.Auth;
 using NorveRio.Pos.Desktop.Bridge;
-using NorveRio.DeviceAuth;
 using Xunit;
 
 namespace NorveRio.Tests.Shell;
@@ -71,13 +68,8 @@ public class NavigationTests
     public void PageRequestsForWindowsGetAChildWindowOrNothing() => Ui.Run(async () =>
     {
         using var server = Servers.Start();
-        var keys = new MemoryKeyStore();
-        var config = Ui.Config(server);
-        using var auth = new AuthCoordinator(config, new DeviceAuthClient(new HttpClient(), config.DeviceApiBaseUrl, keys), keys, new RecordingHost());
-        var factory = new BrowserWindowFactory(await CoreWebView2Environment.CreateAsync(), new NorverioBridge(auth, keys), new NavigationPolicy(config.AppOrigin), "1.2.3");
-        using var control = new WebView2();
-        await factory.InitializeAsync(control);
-        var view = control.CoreWebView2!;
+        using var shell = await AttachedView.StartAsync(server);
+        var (view, config) = (shell.View, shell.Config);
 
         var child = await view.OpenWindowFromPageAsync(config.AppUrl("/receipt"), "");
         Assert.NotNull(child);
@@ -98,13 +90,8 @@ public class NavigationTests
     public void PageNavigationsOutsideTheAppAreCancelled() => Ui.Run(async () =>
     {
         using var server = Servers.Start();
-        var keys = new MemoryKeyStore();
-        var config = Ui.Config(server);
-        using var auth = new AuthCoordinator(config, new DeviceAuthClient(new HttpClient(), config.DeviceApiBaseUrl, keys), keys, new RecordingHost());
-        var factory = new BrowserWindowFactory(await CoreWebView2Environment.CreateAsync(), new NorverioBridge(auth, keys), new NavigationPolicy(config.AppOrigin), "1.2.3");
-        using var control = new WebView2();
-        await factory.InitializeAsync(control);
-        var view = control.CoreWebView2!;
+        using var shell = await AttachedView.StartAsync(server);
+        var (view, config) = (shell.View, shell.Config);
         var completed = new List<CoreWebView2WebErrorStatus>();
         view.NavigationCompleted += (_, e) => completed.Add(e.WebErrorStatus);
 

@@ -2,6 +2,9 @@ using System.Windows.Forms;
 using System.Diagnostics;
 using System.Runtime.ExceptionServices;
 using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+using NorveRio.DeviceAuth;
+using NorveRio.Pos.Desktop.Bridge;
 using NorveRio.Pos.Desktop;
 using NorveRio.Pos.Desktop.Auth;
 using NorveRio.StubServers;
@@ -68,6 +71,39 @@ internal static class Ui
         view.NavigationCompleted += Completed;
         ShellNavigation.Navigate(view, url);
         return done.Task;
+    }
+}
+
+/// <summary>A view set up by the shell's window factory against the stand-in servers, with an unenrolled in-memory key.</summary>
+internal sealed class AttachedView : IDisposable
+{
+    private AttachedView(AppConfig config, MemoryKeyStore keys, AuthCoordinator auth, WebView2 control)
+    {
+        Config = config; Keys = keys; Auth = auth; Control = control;
+    }
+
+    public AppConfig Config { get; }
+    public MemoryKeyStore Keys { get; }
+    public AuthCoordinator Auth { get; }
+    public WebView2 Control { get; }
+    public CoreWebView2 View => Control.CoreWebView2!;
+
+    public static async Task<AttachedView> StartAsync(StubServer server, Action<string, Dictionary<string, string?>>? diagnostic = null)
+    {
+        var keys = new MemoryKeyStore();
+        var config = Ui.Config(server);
+        var auth = new AuthCoordinator(config, new DeviceAuthClient(new HttpClient(), config.DeviceApiBaseUrl, keys), keys, new RecordingHost());
+        var factory = new BrowserWindowFactory(await CoreWebView2Environment.CreateAsync(), new NorverioBridge(auth, keys, diagnostic),
+            new NavigationPolicy(config.AppOrigin), "1.2.3");
+        var control = new WebView2();
+        await factory.InitializeAsync(control);
+        return new AttachedView(config, keys, auth, control);
+    }
+
+    public void Dispose()
+    {
+        Control.Dispose();
+        Auth.Dispose();
     }
 }
 
