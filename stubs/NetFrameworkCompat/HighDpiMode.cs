@@ -2,7 +2,7 @@
 // static extension). It does nothing: net48 takes its DPI awareness from the app manifest.
 namespace System.Windows.Forms;
 
-internal enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }
+internal enum HighDpiMode { PerMonitorV2 }
 
 internal static class ApplicationHighDpiMode
 {

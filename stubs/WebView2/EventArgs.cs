@@ -2,11 +2,10 @@
 // (see CoreWebView2.cs).
 namespace Microsoft.Web.WebView2.Core;
 
-public sealed class CoreWebView2NavigationStartingEventArgs(string uri, ulong navigationId, bool isRedirected) : EventArgs
+public sealed class CoreWebView2NavigationStartingEventArgs(string uri, ulong navigationId) : EventArgs
 {
     public string Uri { get; } = uri;
     public ulong NavigationId { get; } = navigationId;
-    public bool IsRedirected { get; } = isRedirected;
     public bool Cancel { get; set; }
 }
 
@@ -127,13 +126,13 @@ public sealed class CoreWebView2DownloadStartingEventArgs(CoreWebView2DownloadOp
 
 public enum CoreWebView2CookieSameSiteKind { None, Lax, Strict }
 
-public enum CoreWebView2PermissionKind { UnknownPermission, Microphone, Camera, Geolocation, Notifications, OtherSensors, ClipboardRead }
+public enum CoreWebView2PermissionKind { UnknownPermission, Camera }
 
 public enum CoreWebView2PermissionState { Default, Allow, Deny }
 
-public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive, FrameRenderProcessExited }
+public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited }
 
-public enum CoreWebView2WebErrorStatus { Unknown, ConnectionAborted, CannotConnect, OperationCanceled }
+public enum CoreWebView2WebErrorStatus { Unknown, CannotConnect, OperationCanceled }
 
 public enum CoreWebView2WebResourceContext { All }
 

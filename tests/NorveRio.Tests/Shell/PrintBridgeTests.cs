@@ -50,11 +50,9 @@ public class PrintBridgeTests
         Assert.All(results, result => Assert.Equal("success", Kind(result)));
         Assert.Equal(9, transport.Jobs.Count);
         Assert.All(transport.Jobs, job => Assert.True(job.Completed && job.Printer == "TM-T88" && job.Bytes.Length > 0));
-        Assert.Contains("Kundesignatur", ReceiptJobTestsText(transport.Jobs[0].Bytes));
+        Assert.Contains("Kundesignatur", Printing.ReceiptJobTests.Cp1252.GetString(transport.Jobs[0].Bytes));
         Assert.Equal(["TM-T88", "Zebra"], JsonSerializer.SerializeToElement(bridge.ListAvailablePrinters()).EnumerateArray().Select(p => p.GetProperty("label").GetString()));
     }
-
-    static string ReceiptJobTestsText(byte[] bytes) => Printing.ReceiptJobTests.Cp1252.GetString(bytes);
 
     [Fact]
     public void AnUnavailablePrinterAndABadDocumentAreAnsweredNotThrown()
