@@ -77,9 +77,11 @@ namespace NorveRio.Pos.Printing
 
 		public void SetNormalTextSize() => Write(Gs, (byte)'!', 0x00);
 
-		public void SetBigTextSize() => Write(Gs, (byte)'!', 0x11);
+		/// <summary>Double height, normal width, so a <see cref="ColumnWidth"/> line still fits.</summary>
+		public void SetBigTextSize() => Write(Gs, (byte)'!', 0x01);
 
-		public void SetHugeTextSize() => Write(Gs, (byte)'!', 0x22);
+		/// <summary>Double width and height: 24 columns.</summary>
+		public void SetHugeTextSize() => Write(Gs, (byte)'!', 0x11);
 
 		public void SetCenterAlignment() => Write(Esc, (byte)'a', 1);
 

@@ -11,7 +11,7 @@ namespace NorveRio.Tests.Printing;
 public class ReceiptJobTests
 {
     internal static readonly Encoding Cp1252 = Encoding.GetEncoding(1252);
-    static readonly string Init = "\x1b@\x1bt\x10", Cut = "\x1dVB\0", BoldOn = "\x1b" + "E\x01", Big = "\x1d!\x11", Huge = "\x1d!\x22";
+    static readonly string Init = "\x1b@\x1bt\x10", Cut = "\x1dVB\0", BoldOn = "\x1b" + "E\x01", Big = "\x1d!\x01", Huge = "\x1d!\x11";
 
     internal static string Render(Action<ReceiptPrinter> job)
     {
@@ -50,6 +50,8 @@ public class ReceiptJobTests
         Assert.Contains("MVA:25% av 359.20                          89.80\n", plain);
         Assert.Contains("Forskuddsbetaling", plain);
         Assert.Contains("Forskuddsbetalt:                          -50.00\n", plain);
+        // Big text is double height only, so the total keeps its full-width line.
+        Assert.Contains(Big + "Å Betale (NOK)" + new string(' ', 28) + "449.00\n", plain);
         // Cash before card payments.
         Assert.True(plain.IndexOf("Kontant") < plain.IndexOf("Visa\n****1234"));
         Assert.Contains(Barcode("SO1001"), plain);
