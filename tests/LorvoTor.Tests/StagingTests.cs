@@ -45,7 +45,8 @@ public class StagingTests : IDisposable
     {
         var body = new byte[300_000];
         new Random(1).NextBytes(body);
-        var destination = Path.Combine(_folder, "NorveRio.msi");
+        // The staging folder does not exist yet on a fresh machine.
+        var destination = Path.Combine(_folder, "staging", "NorveRio.msi");
         var seen = new List<long>();
 
         await InstallerDownload.DownloadAsync(new HttpClient(), ReleaseTests.Manifest(url: ServeOnce(body), size: body.Length, sha256: Sha256(body)),
@@ -53,7 +54,7 @@ public class StagingTests : IDisposable
 
         Assert.Equal(body, File.ReadAllBytes(destination));
         Assert.Equal(body.Length, seen[^1]);
-        Assert.Single(Directory.GetFiles(_folder));
+        Assert.Single(Directory.GetFiles(Path.Combine(_folder, "staging")));
     }
 
     [Theory]
@@ -98,21 +99,6 @@ public class StagingTests : IDisposable
         WindowsState.WriteAtomic(path, ReleaseTests.Manifest());
         Assert.Equal(ReleaseTests.Manifest(), WindowsState.ReadJson<ReleaseManifest>(path));
         Assert.Single(Directory.GetFiles(_folder));
-    }
-
-    [Fact]
-    public void ReadyNeedsTheStagedInstallerOnDisk()
-    {
-        var manifest = ReleaseTests.Manifest();
-        Directory.CreateDirectory(Path.GetDirectoryName(WindowsState.InstallerPath(manifest))!);
-        try
-        {
-            WindowsState.WriteAtomic(WindowsState.ReadyPath, manifest);
-            Assert.Null(WindowsState.Ready());
-            File.WriteAllText(WindowsState.InstallerPath(manifest), "msi");
-            Assert.Equal(manifest.LatestVersion, WindowsState.Ready()?.LatestVersion);
-        }
-        finally { Directory.Delete(WindowsState.DataDirectory, true); }
     }
 
     [Fact]

@@ -58,6 +58,7 @@ internal static class InstallerDownload
                 length != manifest.Installer.SizeBytes)
                 throw new InvalidDataException("Installer response size mismatch.");
             using var input = await response.Content.ReadAsStreamAsync(token);
+            Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
             using (var output = File.Open(partial, FileMode.CreateNew, FileAccess.Write,
                              FileShare.None))
             {
