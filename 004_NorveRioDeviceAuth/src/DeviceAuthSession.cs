@@ -39,7 +39,10 @@ public sealed class DeviceAuthSession(DeviceAuthClient client, Action<string, Ex
         lock (_gate)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
-            return _exchange ??= RunExchangeAsync();
+            var exchange = _exchange ?? RunExchangeAsync();
+            // An exchange that failed at once has finished, and cleared _exchange, before it could be stored.
+            _exchange = exchange.IsCompleted ? null : exchange;
+            return exchange;
         }
     }
 
@@ -61,7 +64,7 @@ public sealed class DeviceAuthSession(DeviceAuthClient client, Action<string, Ex
         }
         catch (DeviceAuthException e) when (!e.IsTransient)
         {
-            lock (_gate) { AccessToken = null; Cancel(); }
+            lock (_gate) { AccessToken = null; AwaitingBoarding = true; Cancel(); }
             SessionChanged?.Invoke();
             throw;
         }
@@ -118,7 +121,12 @@ public sealed class DeviceAuthSession(DeviceAuthClient client, Action<string, Ex
 
     public void Resume()
     {
-        lock (_gate) { _suspended = false; ScheduleRenewal(); }
+        lock (_gate)
+        {
+            _suspended = false;
+            // Without a token, and not awaiting boarding, the pending retry is scheduled again.
+            if (AccessToken is null && !AwaitingBoarding) { Schedule(_retryDelay); } else { ScheduleRenewal(); }
+        }
     }
 
     /// <summary>The server turned the token down: renew at once.</summary>
