@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using NorveRio.DeviceAuth;
 using Xunit;
 
@@ -33,14 +34,54 @@ public class DeviceKeyTests
         Assert.Equal(signature, DeviceKeyFormat.SignChallenge(rsa, "challenge-1"));
     }
 
-    [Fact]
-    public void UnreadableProviderRecordIsRefused()
-    {
-        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-        File.WriteAllText(Path.Combine(folder, "device-key-provider.json"), "{ not json");
-        using var store = new WindowsDeviceKeyStore(folder, "Test_NorveRioDeviceID");
+    static string NewFolder() => Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 
-        Assert.Throws<DeviceKeyException>(() => store.GetPublicKeyJwk());
+    [Fact]
+    public void TheFirstKeyLandsInTheSoftwareProviderAndAKeyWithoutARecordIsAdopted()
+    {
+        var (folder, name) = (NewFolder(), "Test_" + Guid.NewGuid().ToString("N"));
+        using var store = new WindowsDeviceKeyStore(folder, name);
+
+        var jwk = store.GetPublicKeyJwk();
+
+        // No TPM here: the record names the software provider and the hash of the public key.
+        var record = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "device-key-provider.json"))).RootElement;
+        Assert.Equal("SOFTWARE", record.GetProperty("Provider").GetString());
+        using var publicKey = RSA.Create();
+        publicKey.ImportParameters(new RSAParameters { Modulus = FromBase64Url(jwk.N), Exponent = FromBase64Url(jwk.E) });
+        Assert.Equal(Convert.ToHexString(SHA256.HashData(publicKey.ExportSubjectPublicKeyInfo())), record.GetProperty("PublicKeySha256").GetString());
+        // Signatures are made with that key.
+        Assert.True(publicKey.VerifyData(Encoding.UTF8.GetBytes("c1"), FromBase64Url(store.SignChallenge("c1")), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+
+        // Without a record, the key already under the name is adopted rather than a second one made.
+        var other = NewFolder();
+        using var adopting = new WindowsDeviceKeyStore(other, name);
+        Assert.Equal(jwk, adopting.GetPublicKeyJwk());
+        Assert.True(File.Exists(Path.Combine(other, "device-key-provider.json")));
+    }
+
+    [Fact]
+    public void ASwappedKeyAnImportOverAKeyAndAnUnreadableRecordAreRefused()
+    {
+        var (folder, name) = (NewFolder(), "Test_" + Guid.NewGuid().ToString("N"));
+        var recordPath = Path.Combine(folder, "device-key-provider.json");
+        string record;
+        using (var store = new WindowsDeviceKeyStore(folder, name))
+        {
+            store.GetPublicKeyJwk();
+            Assert.Throws<DeviceKeyException>(() => store.ImportPkcs8PrivateKey([]));
+            record = File.ReadAllText(recordPath);
+            store.DeleteKey();
+        }
+        // Another key under the same name, below the old record.
+        using (var other = new WindowsDeviceKeyStore(NewFolder(), name)) { other.GetPublicKeyJwk(); }
+        File.WriteAllText(recordPath, record);
+        using var swapped = new WindowsDeviceKeyStore(folder, name);
+        Assert.Throws<DeviceKeyException>(() => swapped.GetPublicKeyJwk());
+
+        File.WriteAllText(recordPath, "{ not json");
+        using var unreadable = new WindowsDeviceKeyStore(folder, name);
+        Assert.Throws<DeviceKeyException>(() => unreadable.GetPublicKeyJwk());
     }
 
     static byte[] FromBase64Url(string text)

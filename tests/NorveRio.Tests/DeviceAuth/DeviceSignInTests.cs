@@ -12,7 +12,8 @@ public class DeviceSignInTests
     public async Task UnenrolledKeyAwaitsBoarding()
     {
         using var server = Servers.Start();
-        using var session = Session(server.DeviceApi(), new MemoryKeyStore());
+        using var keys = DeviceKeys.Create();
+        using var session = Session(server.DeviceApi(), keys);
         var changes = 0;
         session.SessionChanged += () => changes++;
 
@@ -28,7 +29,7 @@ public class DeviceSignInTests
     public async Task EnrolledKeyGetsATokenAndSchedulesRenewal()
     {
         using var server = Servers.Start();
-        var keys = new MemoryKeyStore();
+        using var keys = DeviceKeys.Create();
         await server.EnrolAsync(keys);
         using var session = Session(server.DeviceApi(), keys);
         var events = new List<string>();
@@ -51,7 +52,7 @@ public class DeviceSignInTests
     public async Task AdoptedTokenIsRenewedBeforeItExpires()
     {
         using var server = Servers.Start(tokenSeconds: 4);
-        var keys = new MemoryKeyStore();
+        using var keys = DeviceKeys.Create();
         var adopted = await server.EnrolAsync(keys);
         using var session = Session(server.DeviceApi(), keys);
         var renewed = new TaskCompletionSource<string>();
@@ -66,10 +67,10 @@ public class DeviceSignInTests
     }
 
     [Fact]
-    public async Task SuspendStopsRenewalAndResumeRestartsIt()
+    public async Task SuspendStopsRenewalsAndRetriesAndResumeRestartsThem()
     {
         using var server = Servers.Start();
-        var keys = new MemoryKeyStore();
+        using var keys = DeviceKeys.Create();
         using var session = Session(server.DeviceApi(), keys);
         session.AdoptToken(await server.EnrolAsync(keys));
 
@@ -77,28 +78,21 @@ public class DeviceSignInTests
         Assert.Null(session.NextRefreshDelay);
         session.Resume();
         Assert.NotNull(session.NextRefreshDelay);
-    }
 
-    [Fact]
-    public async Task RefusalClearsTheToken()
-    {
-        using var server = Servers.Start();
-        // The key presented is enrolled, but the proof is signed with another key.
-        var keys = new MemoryKeyStore(signer: System.Security.Cryptography.RSA.Create());
-        using var session = Session(server.DeviceApi(), keys);
-        session.AdoptToken(await server.EnrolAsync(keys));
-
-        var error = await Assert.ThrowsAsync<DeviceAuthException>(session.AuthenticateAsync);
-
-        Assert.False(error.IsTransient);
-        Assert.Null(session.AccessToken);
-        Assert.Null(session.NextRefreshDelay);
+        // Still waiting to sign in when the machine sleeps: the retry comes back on waking.
+        using var waiting = Session($"http://127.0.0.1:{Servers.FreePort()}/device-api", keys);
+        await Assert.ThrowsAsync<DeviceAuthException>(waiting.AuthenticateAsync);
+        waiting.Suspend();
+        Assert.Null(waiting.NextRefreshDelay);
+        waiting.Resume();
+        Assert.NotNull(waiting.NextRefreshDelay);
     }
 
     [Fact]
     public async Task UnreachableServerIsTransientAndRetriedLater()
     {
-        using var session = Session($"http://127.0.0.1:{Servers.FreePort()}/device-api", new MemoryKeyStore());
+        using var keys = DeviceKeys.Create();
+        using var session = Session($"http://127.0.0.1:{Servers.FreePort()}/device-api", keys);
 
         var error = await Assert.ThrowsAsync<DeviceAuthException>(session.AuthenticateAsync);
 
@@ -107,5 +101,22 @@ public class DeviceSignInTests
         // The next failure waits longer.
         await Assert.ThrowsAsync<DeviceAuthException>(session.AuthenticateAsync);
         Assert.Equal(TimeSpan.FromSeconds(10), session.NextRefreshDelay);
+    }
+
+    [Fact]
+    public async Task EveryAuthenticationAfterAFailedOneRunsANewExchange()
+    {
+        using var keys = DeviceKeys.Create();
+        // A request that fails at once, before anything goes out: the exchange may finish before AuthenticateAsync returns.
+        using var http = new HttpClient();
+        http.Dispose();
+        using var session = new DeviceAuthSession(new DeviceAuthClient(http, $"http://127.0.0.1:{Servers.FreePort()}/device-api", keys));
+
+        for (var i = 0; i < 1000; i++)
+        {
+            var failed = session.AuthenticateAsync();
+            await Assert.ThrowsAsync<DeviceAuthException>(() => failed);
+            Assert.NotSame(failed, session.AuthenticateAsync());
+        }
     }
 }

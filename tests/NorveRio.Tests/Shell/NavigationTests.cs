@@ -79,29 +79,41 @@ public class NavigationTests
         Assert.Equal([BridgeScript.Source], child!.DocumentCreatedScripts);
 
         Assert.Null(await view.OpenWindowFromPageAsync("about:blank", ""));
-        // Global Blue's window needs a register window to sit over; a bare view gets none.
-        Assert.Null(await view.OpenWindowFromPageAsync("https://shop.globalblue.com/", "gb"));
 
         child.CloseFromPage();
         Assert.True(childForm.IsDisposed);
     });
 
     [Fact]
-    public void PageNavigationsOutsideTheAppAreCancelled() => Ui.Run(async () =>
+    public void GlobalBluesWindowHoldsTheRegisterUntilItCloses() => Ui.Run(async () =>
     {
         using var server = Servers.Start();
         using var shell = await AttachedView.StartAsync(server);
         var (view, config) = (shell.View, shell.Config);
+        using var register = new System.Windows.Forms.Form();
+        register.Controls.Add(shell.Control);
+        register.Show();
         var completed = new List<CoreWebView2WebErrorStatus>();
         view.NavigationCompleted += (_, e) => completed.Add(e.WebErrorStatus);
 
-        view.Navigate("file:///etc/passwd");
-        // While Global Blue's window holds the register, even the app's own pages wait.
-        ShellNavigation.LockFor(view).PopupOpened();
+        var popup = await view.OpenWindowFromPageAsync("https://shop.globalblue.com/tax-free", "");
+        Assert.NotNull(popup);
+        var window = System.Windows.Forms.Application.OpenForms.OfType<GlobalBlueForm>().Single();
+        Assert.Same(window.WebView.CoreWebView2, popup);
+        Assert.False(register.Enabled);
+        // One window at a time, and the register's pages wait while it is open, as do pages outside the app.
+        Assert.Null(await view.OpenWindowFromPageAsync("https://shop.globalblue.com/other", ""));
         view.Navigate(config.AppUrl("/"));
+        view.Navigate("file:///etc/passwd");
         await Ui.Until(() => completed.Count == 2);
-
         Assert.All(completed, status => Assert.Equal(CoreWebView2WebErrorStatus.OperationCanceled, status));
-        Assert.Equal("about:blank", view.Source);
+
+        popup!.CloseFromPage();
+        await Ui.Until(() => window.IsDisposed && register.Enabled);
+        // The lock is let go a few seconds after the window closed.
+        await Ui.Until(() => !ShellNavigation.LockFor(view).IsLocked);
+        view.Navigate(config.AppUrl("/"));
+        await Ui.Until(() => completed.Count == 3);
+        Assert.Equal(config.AppUrl("/"), view.Source);
     });
 }

@@ -1,8 +1,8 @@
 using System.Text;
 using System.Text.Json;
+using System.Windows.Forms;
 using NorveRio.Pos.Desktop;
 using NorveRio.Pos.Desktop.Diagnostics;
-using NorveRio.Pos.Windows.Security;
 using Xunit;
 
 namespace NorveRio.Tests.Shell;
@@ -23,7 +23,8 @@ public class SessionUpkeepTests
             Assert.Equal((PageLoadOutcome.Failed, page), (step.Outcome, step.FailedUrl));
             delays.Add(step.ReloadIn);
         }
-        Assert.Equal(delays.Take(5).OrderBy(delay => delay), delays.Take(5));
+        // Each automatic reload waits longer than the one before; then only Retry reloads.
+        Assert.All(delays.Take(4).Zip(delays.Skip(1).Take(4), (shorter, longer) => shorter < longer), Assert.True);
         Assert.Null(delays[5]);
 
         // A server error fails too; Retry starts the delays afresh.
@@ -45,6 +46,31 @@ public class SessionUpkeepTests
         Assert.Equal(PageLoadOutcome.Unchanged, recovery.NavigationCompleted(11, 0, cancelled: false).Outcome);
         Assert.Equal(PageLoadOutcome.Unchanged, recovery.NavigationCompleted(10, 0, cancelled: true).Outcome);
     }
+
+    [Fact]
+    public void AnUnavailableAppPageIsCoveredAndReloadedOnceTheServerIsBack() => Ui.Run(async () =>
+    {
+        var server = Servers.Start();
+        var port = new Uri(server.BaseUrl).Port;
+        using var keys = DeviceKeys.Create();
+        var config = Ui.Config(server);
+        var (window, auth, _) = await Ui.ShowMainWindowAsync(config, keys);
+        using var signIn = auth;
+        await Ui.Until(() => window.Opacity == 1);
+        var overlay = window.Controls.OfType<TableLayoutPanel>().Single(panel => panel.Controls.OfType<Button>().Any(button => button.Text == "Retry"));
+
+        server.Dispose();
+        window.WebViewCore.Navigate(config.AppUrl("/"));
+        await Ui.Until(() => overlay.Visible);
+        Assert.False(window.WebView.Visible);
+
+        // The first reload comes two seconds later, the next ones later still.
+        using var back = new NorveRio.StubServers.StubServer(port, Servers.Passphrase, TimeSpan.FromMinutes(15));
+        await Ui.Until(() => !overlay.Visible, seconds: 30);
+        Assert.True(window.WebView.Visible);
+        Assert.Equal(config.AppUrl("/"), window.WebViewCore.Source);
+        window.Close();
+    });
 
     [Fact]
     public void TheUpdateNoticeIsDueOnLaterDaysUntilDismissedForTheDay()
@@ -73,27 +99,5 @@ public class SessionUpkeepTests
         Assert.Null(TelemetrySession.Read(Token(new { tenant_id = "t1", exp = now.AddMinutes(5).ToUnixTimeSeconds() }), now));
         Assert.Null(TelemetrySession.Read("not-a-jwt", now));
         Assert.Null(TelemetrySession.Read(null, now));
-    }
-
-    [Fact]
-    public void TheOlderClientsIdentityMigrationEndsForGood()
-    {
-        var userData = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        var profile = Directory.CreateDirectory(Path.Combine(userData, "old-client")).FullName;
-        var messages = new List<string>();
-        using var store = new NorveRio.DeviceAuth.WindowsDeviceKeyStore(userData, "Test_NorveRioDeviceID");
-        var migration = new ElectronIdentityMigration(store, userData, profile, (message, _) => messages.Add(message));
-
-        // Nothing to import, nothing said.
-        migration.TryImport();
-        Assert.Empty(messages);
-
-        // An identity reset ends the migration even when the old key is there.
-        File.WriteAllBytes(Path.Combine(profile, "sbDeviceKey_1.bin"), [1, 2, 3]);
-        migration.CancelForIdentityReset();
-        migration.CompleteAfterAuthentication();
-        migration.TryImport();
-        Assert.Empty(messages);
-        Assert.Equal("cancelled", File.ReadAllText(Path.Combine(userData, "electron-identity-migration")));
     }
 }

@@ -1,9 +1,10 @@
-using Microsoft.Web.WebView2.Core;
+using System.Formats.Asn1;
+using System.Security.Cryptography;
 using NorveRio.CrashReporting;
 using NorveRio.DeviceAuth;
 using NorveRio.Pos.Desktop;
 using NorveRio.Pos.Desktop.Auth;
-using NorveRio.Pos.Desktop.Bridge;
+using NorveRio.Pos.Windows.Security;
 using Xunit;
 
 namespace NorveRio.Tests.Shell;
@@ -17,17 +18,11 @@ public class StartupTests
     public void MainWindowSignsInLoadsTheAppAndIsRevealed() => Ui.Run(async () =>
     {
         using var server = Servers.Start();
-        var keys = new MemoryKeyStore();
+        using var keys = DeviceKeys.Create();
         await server.EnrolAsync(keys);
         var config = Ui.Config(server);
-        MainForm? window = null;
-        using var auth = Coordinator(config, keys, new WindowAuthHost(() => window?.WebViewCore, config));
-        var factory = new BrowserWindowFactory(await WebViewEnvironmentFactory.GetOrCreateAsync(config),
-            new NorverioBridge(auth, keys), new NavigationPolicy(config.AppOrigin), "1.2.3");
-        var splash = new SplashForm("1.2.3");
-        splash.Show();
-        window = new MainForm(config, factory, auth, splash, "1.2.3");
-        window.Show();
+        var (window, auth, splash) = await Ui.ShowMainWindowAsync(config, keys);
+        using var _ = auth;
 
         await Ui.Until(() => window.Opacity == 1);
 
@@ -39,6 +34,55 @@ public class StartupTests
         Assert.True(cookies.All(cookie => cookie.IsHttpOnly));
         window.Close();
     });
+
+    [Fact]
+    public async Task TheOlderClientsKeyIsImportedOnceAndSignsIn()
+    {
+        using var server = Servers.Start();
+        var config = Ui.Config(server);
+        var profile = Directory.CreateDirectory(Path.Combine(config.UserDataFolder, "old-client")).FullName;
+        using var old = RSA.Create();
+        WriteOlderClientsKey(profile, old);
+        using var keys = DeviceKeys.Create(config.UserDataFolder);
+        var migration = new ElectronIdentityMigration(keys, config.UserDataFolder, profile, (_, _) => { });
+
+        migration.TryImport();
+        Assert.Equal(DeviceKeyFormat.ToPublicKeyJwk(old), keys.GetPublicKeyJwk());
+        await server.EnrolAsync(keys);
+        using var auth = Coordinator(config, keys, new RecordingHost());
+        auth.Authenticated += migration.CompleteAfterAuthentication;
+        Assert.Equal(StartupDestination.App, await auth.RunStartupAsync());
+        Assert.Equal("completed", File.ReadAllText(Path.Combine(config.UserDataFolder, "electron-identity-migration")));
+
+        // An identity reset before the first sign-in ends the migration too: the old key stays behind.
+        var userData = Path.Combine(config.UserDataFolder, "reset");
+        using var reset = DeviceKeys.Create(userData);
+        var cancelled = new ElectronIdentityMigration(reset, userData, profile, (_, _) => { });
+        cancelled.CancelForIdentityReset();
+        cancelled.TryImport();
+        Assert.False(reset.HasKey);
+    }
+
+    /// <summary>The older client's key file: the PKCS#8 RSA private key, DPAPI-protected for the user.</summary>
+    static void WriteOlderClientsKey(string profile, RSA rsa)
+    {
+        var parameters = rsa.ExportParameters(true);
+        var key = new AsnWriter(AsnEncodingRules.DER);
+        using (key.PushSequence())
+        {
+            key.WriteInteger(0);
+            foreach (var part in new[] { parameters.Modulus, parameters.Exponent, parameters.D, parameters.P, parameters.Q, parameters.DP, parameters.DQ, parameters.InverseQ })
+                key.WriteIntegerUnsigned(part);
+        }
+        var info = new AsnWriter(AsnEncodingRules.DER);
+        using (info.PushSequence())
+        {
+            info.WriteInteger(0);
+            using (info.PushSequence()) { info.WriteObjectIdentifier("1.2.840.113549.1.1.1"); info.WriteNull(); }
+            info.WriteOctetString(key.Encode());
+        }
+        File.WriteAllBytes(Path.Combine(profile, "sbDeviceKey_1.bin"), ProtectedData.Protect(info.Encode(), null, DataProtectionScope.CurrentUser));
+    }
 
     [Fact]
     public void StartupFailuresAreReportedToACrashFile()
@@ -77,7 +121,7 @@ public class StartupTests
     public async Task EnrolledDeviceStartsInTheApp()
     {
         using var server = Servers.Start();
-        var keys = new MemoryKeyStore();
+        using var keys = DeviceKeys.Create();
         await server.EnrolAsync(keys);
         var host = new RecordingHost();
         using var auth = Coordinator(Ui.Config(server), keys, host);
@@ -91,7 +135,7 @@ public class StartupTests
     public async Task UnknownDeviceIsSentToOnboardingAndAdoptsTheTokenItGets()
     {
         using var server = Servers.Start();
-        var keys = new MemoryKeyStore();
+        using var keys = DeviceKeys.Create();
         var config = Ui.Config(server);
         var host = new RecordingHost();
         using var auth = Coordinator(config, keys, host);
@@ -105,31 +149,37 @@ public class StartupTests
         Assert.NotNull(auth.NextRefreshDelay);
     }
 
-    [Fact]
-    public async Task UnreachableServerWaitsUntilTheSessionSettles()
+    [Theory]
+    [InlineData(false, StartupDestination.App)]
+    [InlineData(true, StartupDestination.DeviceOnboarding)]
+    public async Task UnreachableServerWaitsUntilTheSessionSettles(bool refused, StartupDestination settled)
     {
         var port = Servers.FreePort();
-        var keys = new MemoryKeyStore();
+        using var keys = DeviceKeys.Create();
         var config = new AppConfig($"http://127.0.0.1:{port}/", $"http://127.0.0.1:{port}/device-api");
+        var device = new Refusal();
         var host = new RecordingHost();
-        using var auth = Coordinator(config, keys, host);
+        using var auth = new AuthCoordinator(config, new DeviceAuthClient(new HttpClient(device), config.DeviceApiBaseUrl, keys), keys, host);
 
         Assert.Equal(StartupDestination.Retry, await auth.RunStartupAsync());
         using var server = new NorveRio.StubServers.StubServer(port, Servers.Passphrase, TimeSpan.FromMinutes(15));
         await server.EnrolAsync(keys);
+        // A device the server turns away has to be boarded again.
+        device.Refuse = refused;
 
         // The session retries on its own after five seconds.
-        Assert.Equal(StartupDestination.App, await auth.WaitForStartupAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(20)));
+        Assert.Equal(settled, await auth.WaitForStartupAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(20)));
         Assert.Equal(auth.AccessToken, host.Tokens[^1]);
+        Assert.Equal(refused, auth.AccessToken is null);
     }
 
     [Fact]
     public async Task LogOutClearsTheSessionDeletesTheKeyAndAwaitsBoarding()
     {
         using var server = Servers.Start();
-        var keys = new MemoryKeyStore();
-        await server.EnrolAsync(keys);
         var config = Ui.Config(server);
+        using var keys = DeviceKeys.Create(config.UserDataFolder);
+        await server.EnrolAsync(keys);
         var host = new RecordingHost();
         var reset = false;
         using var auth = new AuthCoordinator(config, new DeviceAuthClient(new HttpClient(), config.DeviceApiBaseUrl, keys), keys, host,
@@ -139,7 +189,8 @@ public class StartupTests
         await auth.LogOutAsync();
 
         Assert.True(reset);
-        Assert.True(keys.Deleted);
+        Assert.False(keys.HasKey);
+        Assert.False(File.Exists(Path.Combine(config.UserDataFolder, "device-key-provider.json")));
         Assert.Null(auth.AccessToken);
         Assert.Null(host.Tokens[^1]);
         Assert.Equal(config.AppUrl("/device_onboarding"), host.Navigations[^1]);

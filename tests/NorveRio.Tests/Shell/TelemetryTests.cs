@@ -15,7 +15,7 @@ public class TelemetryTests
     public async Task EventsGoToTheCollectorInBatchesWithTheSessionToken()
     {
         using var server = Servers.Start();
-        var keys = new MemoryKeyStore();
+        using var keys = DeviceKeys.Create();
         var token = await server.EnrolAsync(keys);
         await using var reporter = Reporter(Ui.Config(server), () => token, () => { });
         for (var i = 0; i < 7; i++) reporter.Report("pos.test", "INFO", $"event {i}");
@@ -36,7 +36,7 @@ public class TelemetryTests
     public async Task RepeatsAreSuppressedForFiveMinutesAndSecretsRedacted()
     {
         using var server = Servers.Start();
-        var keys = new MemoryKeyStore();
+        using var keys = DeviceKeys.Create();
         var token = await server.EnrolAsync(keys);
         var now = DateTimeOffset.UtcNow;
         await using var reporter = Reporter(Ui.Config(server), () => token, () => { }, () => now);
@@ -56,7 +56,7 @@ public class TelemetryTests
     public async Task ARefusedTokenAsksTheSessionToRevalidate()
     {
         using var server = Servers.Start();
-        var keys = new MemoryKeyStore();
+        using var keys = DeviceKeys.Create();
         var token = await server.EnrolAsync(keys);
         var forged = token.Substring(0, token.LastIndexOf('.') + 1) + "forged";
         var revalidations = 0;

@@ -60,6 +60,21 @@ internal static class Ui
         }
     }
 
+    /// <summary>The main window as Program joins it with its sign-in, window factory and splash, shown.</summary>
+    public static async Task<(MainForm Window, AuthCoordinator Auth, SplashForm Splash)> ShowMainWindowAsync(AppConfig config, IDeviceKeyStore keys)
+    {
+        MainForm? window = null;
+        var auth = new AuthCoordinator(config, new DeviceAuthClient(new HttpClient(), config.DeviceApiBaseUrl, keys), keys,
+            new WindowAuthHost(() => window?.WebViewCore, config));
+        var factory = new BrowserWindowFactory(await WebViewEnvironmentFactory.GetOrCreateAsync(config),
+            new NorverioBridge(auth, keys), new NavigationPolicy(config.AppOrigin), "1.2.3");
+        var splash = new SplashForm("1.2.3");
+        splash.Show();
+        window = new MainForm(config, factory, auth, splash, "1.2.3");
+        window.Show();
+        return (window, auth, splash);
+    }
+
     public static AppConfig Config(StubServer server) =>
         new(server.BaseUrl + "/", server.DeviceApi()) { UserDataFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) };
 
@@ -74,23 +89,23 @@ internal static class Ui
     }
 }
 
-/// <summary>A view set up by the shell's window factory against the stand-in servers, with an unenrolled in-memory key.</summary>
+/// <summary>A view set up by the shell's window factory against the stand-in servers, with an unenrolled device key.</summary>
 internal sealed class AttachedView : IDisposable
 {
-    private AttachedView(AppConfig config, MemoryKeyStore keys, AuthCoordinator auth, WebView2 control)
+    private AttachedView(AppConfig config, WindowsDeviceKeyStore keys, AuthCoordinator auth, WebView2 control)
     {
         Config = config; Keys = keys; Auth = auth; Control = control;
     }
 
     public AppConfig Config { get; }
-    public MemoryKeyStore Keys { get; }
+    public WindowsDeviceKeyStore Keys { get; }
     public AuthCoordinator Auth { get; }
     public WebView2 Control { get; }
     public CoreWebView2 View => Control.CoreWebView2!;
 
     public static async Task<AttachedView> StartAsync(StubServer server, Action<string, Dictionary<string, string?>>? diagnostic = null)
     {
-        var keys = new MemoryKeyStore();
+        var keys = DeviceKeys.Create();
         var config = Ui.Config(server);
         var auth = new AuthCoordinator(config, new DeviceAuthClient(new HttpClient(), config.DeviceApiBaseUrl, keys), keys, new RecordingHost());
         var factory = new BrowserWindowFactory(await CoreWebView2Environment.CreateAsync(), new NorverioBridge(auth, keys, diagnostic),
@@ -104,6 +119,7 @@ internal sealed class AttachedView : IDisposable
     {
         Control.Dispose();
         Auth.Dispose();
+        Keys.Dispose();
     }
 }
 
