@@ -188,15 +188,19 @@ public sealed class DeviceAuthSession(DeviceAuthClient client, Action<string, Ex
     }
 
     /// <summary>The JWT's exp claim; null when the token carries none or cannot be read.</summary>
-    private static DateTimeOffset? ExpiresAt(string token)
+    private static DateTimeOffset? ExpiresAt(string token) =>
+        Claims(token) is { } claims && claims.TryGetProperty("exp", out var exp) && exp.TryGetInt64(out var seconds)
+            ? DateTimeOffset.FromUnixTimeSeconds(seconds) : null;
+
+    /// <summary>The JWT's claims, unverified; null when the token cannot be read.</summary>
+    public static JsonElement? Claims(string token)
     {
         try
         {
             var payload = token.Split('.')[1].Replace('-', '+').Replace('_', '/');
             payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
             using var claims = JsonDocument.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload)));
-            return claims.RootElement.TryGetProperty("exp", out var exp) && exp.TryGetInt64(out var seconds)
-                ? DateTimeOffset.FromUnixTimeSeconds(seconds) : null;
+            return claims.RootElement.Clone();
         }
         catch (Exception e) when (e is FormatException or JsonException or IndexOutOfRangeException)
         {

@@ -22,7 +22,7 @@ internal static class UpdateRetention
             try
             {
                 // Taking the lease proves nobody runs from this copy; it is released before the delete.
-                using (File.Open(Path.Combine(copy, LeaseFileName), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) { }
+                using (AcquireRuntimeLease(copy)) { }
                 Directory.Delete(copy, true);
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }

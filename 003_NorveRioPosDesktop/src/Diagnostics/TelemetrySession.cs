@@ -1,5 +1,4 @@
-using System.Text;
-using System.Text.Json;
+using NorveRio.DeviceAuth;
 
 namespace NorveRio.Pos.Desktop.Diagnostics;
 
@@ -9,20 +8,16 @@ public sealed record TelemetrySession(string TenantId, string BindingId, string 
     /// <summary>Null without a token, for a token that cannot be read or lacks the claims, and once it has expired.</summary>
     public static TelemetrySession? Read(string? accessToken, DateTimeOffset now)
     {
-        if (accessToken is null) return null;
+        if (accessToken is null || DeviceAuthSession.Claims(accessToken) is not { } root) return null;
         try
         {
-            var payload = accessToken.Split('.')[1].Replace('-', '+').Replace('_', '/');
-            payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
-            using var claims = JsonDocument.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload)));
-            var root = claims.RootElement;
             if (!root.TryGetProperty("exp", out var exp) || DateTimeOffset.FromUnixTimeSeconds(exp.GetInt64()) <= now) return null;
             return root.TryGetProperty("tenant_id", out var tenant) && tenant.GetString() is { Length: > 0 } tenantId &&
                    root.TryGetProperty("binding_id", out var binding) && binding.GetString() is { Length: > 0 } bindingId
                 ? new TelemetrySession(tenantId, bindingId, accessToken)
                 : null;
         }
-        catch (Exception exception) when (exception is FormatException or JsonException or IndexOutOfRangeException or InvalidOperationException)
+        catch (InvalidOperationException)
         {
             return null;
         }

@@ -11,9 +11,6 @@ namespace NorveRio.Tests.Shell;
 
 public class StartupTests
 {
-    static AuthCoordinator Coordinator(AppConfig config, IDeviceKeyStore keys, IAuthHost host) =>
-        new(config, new DeviceAuthClient(new HttpClient(), config.DeviceApiBaseUrl, keys), keys, host);
-
     [Fact]
     public void MainWindowSignsInLoadsTheAppAndIsRevealed() => Ui.Run(async () =>
     {
@@ -49,7 +46,7 @@ public class StartupTests
         migration.TryImport();
         Assert.Equal(DeviceKeyFormat.ToPublicKeyJwk(old), keys.GetPublicKeyJwk());
         await server.EnrolAsync(keys);
-        using var auth = Coordinator(config, keys, new RecordingHost());
+        using var auth = Ui.Coordinator(config, keys, new RecordingHost());
         auth.Authenticated += migration.CompleteAfterAuthentication;
         Assert.Equal(StartupDestination.App, await auth.RunStartupAsync());
         Assert.Equal("completed", File.ReadAllText(Path.Combine(config.UserDataFolder, "electron-identity-migration")));
@@ -124,7 +121,7 @@ public class StartupTests
         using var keys = DeviceKeys.Create();
         await server.EnrolAsync(keys);
         var host = new RecordingHost();
-        using var auth = Coordinator(Ui.Config(server), keys, host);
+        using var auth = Ui.Coordinator(Ui.Config(server), keys, host);
 
         Assert.Equal(StartupDestination.App, await auth.RunStartupAsync());
         Assert.Equal([null, auth.AccessToken], host.Tokens);
@@ -138,7 +135,7 @@ public class StartupTests
         using var keys = DeviceKeys.Create();
         var config = Ui.Config(server);
         var host = new RecordingHost();
-        using var auth = Coordinator(config, keys, host);
+        using var auth = Ui.Coordinator(config, keys, host);
 
         Assert.Equal(StartupDestination.DeviceOnboarding, await auth.RunStartupAsync());
         Assert.Equal([config.AppUrl("/device_onboarding")], host.Navigations);

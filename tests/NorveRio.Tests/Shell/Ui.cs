@@ -60,12 +60,14 @@ internal static class Ui
         }
     }
 
+    public static AuthCoordinator Coordinator(AppConfig config, IDeviceKeyStore keys, IAuthHost host) =>
+        new(config, new DeviceAuthClient(new HttpClient(), config.DeviceApiBaseUrl, keys), keys, host);
+
     /// <summary>The main window as Program joins it with its sign-in, window factory and splash, shown.</summary>
     public static async Task<(MainForm Window, AuthCoordinator Auth, SplashForm Splash)> ShowMainWindowAsync(AppConfig config, IDeviceKeyStore keys)
     {
         MainForm? window = null;
-        var auth = new AuthCoordinator(config, new DeviceAuthClient(new HttpClient(), config.DeviceApiBaseUrl, keys), keys,
-            new WindowAuthHost(() => window?.WebViewCore, config));
+        var auth = Coordinator(config, keys, new WindowAuthHost(() => window?.WebViewCore, config));
         var factory = new BrowserWindowFactory(await WebViewEnvironmentFactory.GetOrCreateAsync(config),
             new NorverioBridge(auth, keys), new NavigationPolicy(config.AppOrigin), "1.2.3");
         var splash = new SplashForm("1.2.3");
@@ -107,7 +109,7 @@ internal sealed class AttachedView : IDisposable
     {
         var keys = DeviceKeys.Create();
         var config = Ui.Config(server);
-        var auth = new AuthCoordinator(config, new DeviceAuthClient(new HttpClient(), config.DeviceApiBaseUrl, keys), keys, new RecordingHost());
+        var auth = Ui.Coordinator(config, keys, new RecordingHost());
         var factory = new BrowserWindowFactory(await CoreWebView2Environment.CreateAsync(), new NorverioBridge(auth, keys, diagnostic),
             new NavigationPolicy(config.AppOrigin), "1.2.3");
         var control = new WebView2();
