@@ -126,9 +126,10 @@ public sealed class BrowserWindowFactory
                 // The deferral keeps the request open until NewWindow is set. It is completed in
                 // finally so the page is never left waiting.
                 var deferral = e.GetDeferral();
+                ChildBrowserForm? child = null;
                 try
                 {
-                    var child = new ChildBrowserForm(this);
+                    child = new ChildBrowserForm(this);
                     await child.InitializeAsync();
                     e.NewWindow = child.WebView.CoreWebView2;
                     child.Show();
@@ -136,6 +137,7 @@ public sealed class BrowserWindowFactory
                 catch (Exception error)
                 {
                     AppLog.Error($"Could not open a NorveRio window for '{e.Uri}'", error);
+                    child?.Dispose();
                 }
                 finally
                 {

@@ -379,7 +379,7 @@ public sealed class MainForm : Form
 				_updateNotice.Visible = status.State == "ready" && !string.IsNullOrWhiteSpace(status.Version)
 					&& _updateReminder.IsDue(DateOnly.FromDateTime(DateTime.Now));
 		}
-		catch (Exception ex) when (ex is IOException or TimeoutException or OperationCanceledException or UnauthorizedAccessException or InvalidDataException)
+		catch (Exception ex) when (ex is IOException or TimeoutException or OperationCanceledException or UnauthorizedAccessException or InvalidDataException or System.Text.Json.JsonException)
 		{
 			// No background task or log entry here: the next activation retries
 			// and the Updates window remains the place that shows the full

@@ -576,7 +576,7 @@ internal sealed class UpdateForm : Form
                 ShowStatus(status);
             }
         }
-        catch (Exception exception) when (exception is IOException or TimeoutException or OperationCanceledException or UnauthorizedAccessException or InvalidDataException)
+        catch (Exception exception) when (exception is IOException or TimeoutException or OperationCanceledException or UnauthorizedAccessException or InvalidDataException or System.Text.Json.JsonException)
         {
             if (IsDisposed)
             {
