@@ -15,18 +15,18 @@ internal static class InstallerWorker
     /// </summary>
     public static int Run(Guid job)
     {
-        using var runtimeLease = UpdateRetention.AcquireRuntimeLease(AppContext.BaseDirectory);
-        WindowsState.RequireProtectedUpdateState();
-        using var updaterLock = InstallationLock.Acquire(TimeSpan.FromMinutes(10))
-                                ?? throw new InvalidDataException(
-                                    "The launch lock is missing.");
-        using var launchReady = new EventWaitHandle(false, EventResetMode.ManualReset,
-            @"Global\NorveRioPosInstaller-" + job.ToString("D"));
-        // The launcher waits on this job-named event to learn that the worker has started and owns
-        // the lock.
-        launchReady.Set();
         try
         {
+            using var runtimeLease = UpdateRetention.AcquireRuntimeLease(AppContext.BaseDirectory);
+            WindowsState.RequireProtectedUpdateState();
+            using var updaterLock = InstallationLock.Acquire(TimeSpan.FromMinutes(10))
+                                    ?? throw new InvalidDataException(
+                                        "The launch lock is missing.");
+            using var launchReady = new EventWaitHandle(false, EventResetMode.ManualReset,
+                @"Global\NorveRioPosInstaller-" + job.ToString("D"));
+            // The launcher waits on this job-named event to learn that the worker has started and owns
+            // the lock.
+            launchReady.Set();
             var manifest = WindowsState.Ready();
             if (!StartupDecision.InstallStagedUpdate(manifest is not null, WindowsState.AppIsRunning()))
                 return 0;
