@@ -139,6 +139,7 @@ public sealed class ClientTelemetryReporter : IAsyncDisposable {
             try {
                 // A failed send leaves the heartbeat due, so the next cycle tries it again.
                 var heartbeat = Interlocked.Exchange(ref _heartbeatRequested, 0) == 1 || _now() >= nextHeartbeat;
+                if (heartbeat) nextHeartbeat = DateTimeOffset.MinValue;
                 var accepted = await SendAsync(heartbeat, _stopping.Token);
                 // A random 0 to 5 seconds is added so that many tills do not send heartbeats in
                 // step.
