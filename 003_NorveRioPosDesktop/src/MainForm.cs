@@ -372,7 +372,7 @@ public sealed class MainForm : Form
 		{
 			// The update client is asked once per check; any listed failure simply hides the
 			// notice.
-			var status = await UpdateClient.SendAsync(3);
+			var status = await UpdateClient.SendAsync(Updates.UpdateCommands.Status);
 			// Due-ness is checked again after the await because the operator may have dismissed
 			// the notice meanwhile.
 			if (!_closing.IsCancellationRequested)

@@ -478,7 +478,7 @@ internal static class UpdateClient
         // This waits up to 1 second for the pipe connection. If the updater is not running, the
         // call gives up quickly.
         await pipe.ConnectAsync(1000, timeout.Token);
-        // The command is one byte: 2 is used as "check now" and 3 as a status poll. The reply is a
+        // The command is one byte: Check asks for a check now and Status polls. The reply is a
         // single JSON line.
         pipe.WriteByte(command);
         using var reader = new StreamReader(pipe);
@@ -531,7 +531,7 @@ internal sealed class UpdateForm : Form
         close.Click += (_, _) => Close();
         // This is the same command the window sends when it opens, so checking again restarts a
         // check instead of just polling.
-        check.Click += async (_, _) => await RefreshAsync(2);
+        check.Click += async (_, _) => await RefreshAsync(Updates.UpdateCommands.Check);
         restart.Click += (_, _) =>
         {
             // The dialog is closed before the restart action runs, so it is not left open while
@@ -545,8 +545,8 @@ internal sealed class UpdateForm : Form
         layout.Controls.Add(actions, 0, 2);
         Controls.Add(layout);
 
-        Shown += async (_, _) => { timer.Start(); await RefreshAsync(2); };
-        timer.Tick += async (_, _) => await RefreshAsync(3);
+        Shown += async (_, _) => { timer.Start(); await RefreshAsync(Updates.UpdateCommands.Check); };
+        timer.Tick += async (_, _) => await RefreshAsync(Updates.UpdateCommands.Status);
         FormClosed += (_, _) => timer.Dispose();
     }
 
@@ -561,7 +561,7 @@ internal sealed class UpdateForm : Form
         busy = true;
         // Only an explicit check resets the display at once. Polls leave the last status on screen
         // until the reply arrives.
-        if (command == 2)
+        if (command == Updates.UpdateCommands.Check)
         {
             message.Text = "Checking for updates…";
             progress.Style = ProgressBarStyle.Marquee;

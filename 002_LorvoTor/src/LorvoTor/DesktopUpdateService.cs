@@ -245,18 +245,18 @@ internal sealed class DesktopUpdateService : System.ServiceProcess.ServiceBase
                 using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
                 timeout.CancelAfter(TimeSpan.FromSeconds(2));
                 var command = new byte[1];
-                // Commands are one byte. 0x02 queues a check and returns status, 0x03 returns
-                // status only, and 0x01 requests a launch. Any other byte closes the connection
+                // Commands are one byte. Check queues a check and returns status, Status returns
+                // status only, and Install requests a launch. Any other byte closes the connection
                 // without a reply.
                 if (await pipe.ReadAsync(command, timeout.Token) != 1) continue;
-                if (command[0] is 0x02 or 0x03)
+                if (command[0] is UpdateCommands.Check or UpdateCommands.Status)
                 {
-                    if (command[0] == 0x02) QueueCheck();
+                    if (command[0] == UpdateCommands.Check) QueueCheck();
                     string statusJson = System.Text.Json.JsonSerializer.Serialize(CurrentStatus(), WindowsState.Json) + "\n";
                     await pipe.WriteAsync(Encoding.UTF8.GetBytes(statusJson), timeout.Token);
                     continue;
                 }
-                if (command[0] != 1) continue;
+                if (command[0] != UpdateCommands.Install) continue;
                 // The deadline is extended only for launch requests, which may wait up to 30
                 // seconds for the worker handoff.
                 timeout.CancelAfter(TimeSpan.FromSeconds(45));

@@ -244,17 +244,17 @@ internal static class Launcher
             {
                 progress("Getting NorveRio POS ready: checking for updates…");
                 var wait = Stopwatch.StartNew();
-                bool trigger = false;
+                bool checkRequested = false;
                 while (wait.Elapsed < TimeSpan.FromMinutes(12))
                 {
                     if (!InitialUpdate.Pending()) return;
                     UpdateStatus status;
                     try
                     {
-                        // The first poll sends 2 (status only). Later polls send 3, so the service
-                        // is told to check no more than once per wait.
-                        status = RequestStatus(trigger ? (byte)3 : (byte)2);
-                        trigger = true;
+                        // The first poll sends Check. Later polls send Status, so the service is
+                        // told to check no more than once per wait.
+                        status = RequestStatus(checkRequested ? UpdateCommands.Status : UpdateCommands.Check);
+                        checkRequested = true;
                     }
                     catch (Exception exception) when ((exception is IOException or TimeoutException) &&
                                                       wait.Elapsed < TimeSpan.FromSeconds(20))
@@ -341,7 +341,7 @@ internal static class Launcher
             return null;
         }
 
-        pipe.WriteByte(1);
+        pipe.WriteByte(UpdateCommands.Install);
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         var line = new List<byte>();
         var one = new byte[1];
