@@ -57,7 +57,7 @@ public static class Program
         }
         // The reporter starts only in the primary copy, so a losing second launch never writes or
         // sends crash reports.
-        using var crashes = CrashReporter.Start(config.UserDataFolder, "norverio-pos-desktop", AppVersion.Current);
+        using var crashes = CrashReporter.Start(config.UserDataFolder, ProductIdentity.Slug, AppVersion.Current);
         CrashGuard.Reporter = crashes;
         // The installation lock is held for the whole session and released when Main returns.
         using var processLock = InstallationLock.Acquire(TimeSpan.FromMinutes(10), true);
@@ -260,7 +260,7 @@ public sealed class SingleInstance : IDisposable
         {
             // The Global\ prefix applies the check to the whole machine, across all sessions.
             // isNew is false when another process already created the mutex.
-            var mutex = new Mutex(initiallyOwned: true, @"Global\norverio-pos-desktop-single-instance", out var isNew);
+            var mutex = new Mutex(initiallyOwned: true, ProductIdentity.SingleInstanceMutexName, out var isNew);
             return new SingleInstance(mutex, isNew);
         }
         catch (UnauthorizedAccessException)
@@ -286,7 +286,7 @@ public sealed class SingleInstance : IDisposable
     {
         try
         {
-            using var pipe = new NamedPipeClientStream(".", "norverio-pos-desktop-protocol-callback", PipeDirection.Out);
+            using var pipe = new NamedPipeClientStream(".", ProductIdentity.SingleInstancePipeName, PipeDirection.Out);
             // This blocks for up to 5 seconds. A timeout means the first copy is hung, and the
             // caller then shows the "not responding" message.
             pipe.Connect(TimeSpan.FromSeconds(5));
@@ -331,7 +331,7 @@ public sealed class SingleInstance : IDisposable
             {
                 // Only one pipe instance is allowed at a time. A new server is created for each
                 // request, so the next launch can connect once this one is done.
-                using var server = new NamedPipeServerStream("norverio-pos-desktop-protocol-callback", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                using var server = new NamedPipeServerStream(ProductIdentity.SingleInstancePipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 await server.WaitForConnectionAsync(cancellationToken);
                 // A fixed one-byte "show" command.
                 await server.ReadExactlyAsync(new byte[1], cancellationToken);

@@ -27,7 +27,7 @@ internal static class InstalledApplication
             // A product code is a braced GUID of 38 characters, so the buffer holds 39 to leave
             // room for the terminator.
             StringBuilder code = new(39);
-            uint result = MsiEnumRelatedProducts("{5CB8D21B-83E4-45AE-AACD-8FC28AF5C01F}", 0, index,
+            uint result = MsiEnumRelatedProducts(MsiPackageVerifier.ExpectedUpgradeCode, 0, index,
                 code);
             if (result == 259)
                 break;

@@ -23,7 +23,6 @@ internal sealed record ReleaseManifest(
     {
         _ = ReleaseVersion.Parse(LatestVersion);
         var minimumSupported = ReleaseVersion.Parse(MinimumSupportedVersion);
-        DateTimeOffset timestamp;
         // The installer URL must be HTTPS on the same host as ManifestUrl, on the default port,
         // with no user info, and under /pos-desktop/.
         if (SchemaVersion != 2 ||
@@ -35,7 +34,7 @@ internal sealed record ReleaseManifest(
                 PublishedAt,
                 CultureInfo.InvariantCulture,
                 DateTimeStyles.AssumeUniversal,
-                out timestamp) ||
+                out _) ||
             Installer.SizeBytes <= 0 ||
             Installer.SizeBytes > MaximumSize ||
             !Regex.IsMatch(Installer.Sha256 ?? "", @"\A[0-9a-fA-F]{64}\z") ||

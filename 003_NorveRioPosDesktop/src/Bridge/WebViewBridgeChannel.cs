@@ -148,7 +148,7 @@ public sealed class WebViewBridgeChannel : IDisposable
                     session,
                     id,
                     ok = true,
-                    result = (object)BridgeFailure.ResolutionFor(exception)
+                    result = BridgeFailure.ResolutionFor(exception)
                 });
             else
                 Post(generation, session, new

@@ -112,7 +112,7 @@ public sealed class ClientTelemetryReporter : IAsyncDisposable {
         using var request = new HttpRequestMessage(HttpMethod.Post, _config.TelemetryUrl(session.TenantId)) {
             Content = JsonContent.Create(new {
                 events,
-                heartbeat = heartbeat ? new { service = "norverio-pos-desktop", serviceVersion = _version,
+                heartbeat = heartbeat ? new { service = ProductIdentity.Slug, serviceVersion = _version,
                     serviceInstanceId = _identity["instance_id"], resources } : null
             })
         };
