@@ -349,8 +349,8 @@ namespace NorveRio.Pos.Jobs
 				PrintGiftCardSection(p, sales);
 
 				p.PrintHorizontalRuler();
-				// The fixed widths (26, 11, 16, 10, 14) appear to be each label's character count
-				// passed to CenterPad.
+				// The fixed widths (26, 11, 16, 10, 14) passed to CenterPad are each label's character
+				// count.
 				p.PrintLine(TextLayout.CenterPad(
 					"Nettobeløp (MVA grunnlag):", 26, sales.TotalNetAmount, p.ColumnWidth));
 				foreach (var vat in sales.InvoiceVatLines)

@@ -12,7 +12,7 @@ using NorveRio.Pos.Windows.Printing;
 namespace NorveRio.Pos.Desktop.Bridge;
 
 /// <summary>
-/// The <c>window.NorverioNativeBridge</c> object the POS page talks to:
+/// The <c>window.norverioElectronBridge</c> object the POS page talks to:
 /// device signing, authentication session control, printer commands and the receipt
 /// pipeline.
 ///
