@@ -1,4 +1,4 @@
-// Stand-in for the ncrypt.dll import of 004_NorveRioDeviceAuth/src/PersistentKeyImport.cs, compiled
+// Stand-in for the ncrypt.dll import of NorveRio.DeviceAuth/src/PersistentKeyImport.cs, compiled
 // in its place off Windows: reads the PKCS#8 RSA private key and stores it as a named key of the
 // software provider in the Windows key storage stand-in (CngKey.cs).
 using System.Formats.Asn1;
