@@ -29,21 +29,21 @@ internal static class InstalledApplication
             StringBuilder code = new(39);
             uint result = MsiEnumRelatedProducts(MsiPackageVerifier.ExpectedUpgradeCode, 0, index,
                 code);
-            if (result == 259)
+            if (result == MsiPackageVerifier.ErrorNoMoreItems)
                 break;
-            if (result != 0)
+            if (result != MsiPackageVerifier.ErrorSuccess)
                 throw new IOException($"Windows Installer enumeration failed ({result}).");
             string state = Property(code.ToString(), "State", out result);
             // 1605 means the product is unknown in this context, so it is skipped instead of being
             // treated as an error.
             if (result == 1605) continue;
-            if (result != 0)
+            if (result != MsiPackageVerifier.ErrorSuccess)
                 throw new IOException($"Windows Installer state query failed ({result}).");
             // Only products whose State is "5" are counted, which means entries in other states
             // cannot be taken for the running release.
             if (state != "5") continue;
             string productVersion = Property(code.ToString(), "VersionString", out result);
-            if (result != 0)
+            if (result != MsiPackageVerifier.ErrorSuccess)
                 throw new IOException($"Windows Installer version query failed ({result}).");
             // A second installed match makes the version ambiguous, so the method stops here
             // instead of choosing one.
@@ -138,7 +138,7 @@ internal static class InstalledApplication
         result = MsiGetProductInfoEx(product, null, 4, name, null, ref length);
         // On failure this returns "" and leaves the code in result for the caller, which is how
         // 1605 reaches RegisteredRelease.
-        if (result is not (0 or 234)) return "";
+        if (result is not (MsiPackageVerifier.ErrorSuccess or MsiPackageVerifier.ErrorMoreData)) return "";
         var value = new StringBuilder(checked((int)length + 1));
         length = (uint)value.Capacity;
         result = MsiGetProductInfoEx(product, null, 4, name, value, ref length);

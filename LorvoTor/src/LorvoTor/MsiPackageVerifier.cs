@@ -9,9 +9,9 @@ namespace LorvoTor;
 /// </summary>
 internal static class MsiPackageVerifier
 {
-    private const uint ErrorSuccess = 0;
-    private const uint ErrorMoreData = 234;
-    private const uint ErrorNoMoreItems = 259;
+    internal const uint ErrorSuccess = 0;
+    internal const uint ErrorMoreData = 234;
+    internal const uint ErrorNoMoreItems = 259;
     internal const string ExpectedUpgradeCode = "{5CB8D21B-83E4-45AE-AACD-8FC28AF5C01F}";
     private const string ExpectedProductName = "NorveRio POS";
 
